@@ -11,7 +11,7 @@ using Microsoft.Win32;
 internal static class Setup
 {
   private const string Product = "RennoVex Print Agent";
-  private const string Expected = "b5591e6a56e34ccc8b6c21324a72f9f38df90aa7a3b9f914cd74b36c7007f291";
+  private const string Expected = "df27c2d5b5218a53fe044318ea2c733f6c115091883dbbd6c8750dc573d74680";
   private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RennoVexPrintAgent";
   private static readonly string Target =
     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", Product);
