@@ -86,7 +86,7 @@ public class SetupTests
     // The copy's removal runs in another process, whose registry changes only its files show here.
     var registry = Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion");
     Assert.True(Until(() => !Directory.Exists(Menu)));
-    Assert.Single(Running(Path.GetTempPath()), pid => Running("\0--remove\0").Contains(pid));
+    Assert.Single(Running(Path.Combine(Path.GetTempPath(), "RennoVex-Uninstall-")), pid => Running(".exe\0--remove\0").Contains(pid));
     Stop("RennoVex-Uninstall-");
     Assert.False(File.Exists(Agent) || File.Exists(Uninstaller) || File.Exists(Desktop) || Directory.Exists(registry + "/uninstall/rennovexprintagent"));
     Assert.DoesNotContain(Product, File.ReadAllText(registry + "/run/values.xml"));
@@ -152,8 +152,9 @@ public class SetupTests
     return seen;
   }
 
-  private static string Said(Form box) =>
-    (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+  // Mono's message box keeps its text in a private field.
+  private static string Said(Form box)
+  { return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box); }
 
   private static string RunValue()
   { using (var run = Registry.CurrentUser.OpenSubKey(RunKey)) return (string)run?.GetValue(Product); }
@@ -167,12 +168,15 @@ public class SetupTests
     return Process.Start(path, "600");
   }
 
-  private static int[] Running(string text) =>
-    Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit)).Where(pid =>
+  // The processes whose command line holds text, its arguments separated by NUL.
+  private static int[] Running(string text)
+  {
+    return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit)).Where(pid =>
     {
       try { return File.ReadAllText("/proc/" + pid + "/cmdline").Contains(text); }
       catch (IOException) { return false; }
     }).Select(int.Parse).ToArray();
+  }
 
   private static void Stop(string text)
   {
