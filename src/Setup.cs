@@ -171,6 +171,7 @@ internal static class Setup
     for (int index = 0; index < 20; index++)
       try { DeleteKnown(uninstaller); break; }
       catch (IOException) { Thread.Sleep(100); }
+      catch (UnauthorizedAccessException) { Thread.Sleep(100); }
     DeleteKnown(Path.Combine(Menu, "RennoVex Print Agent.lnk"));
     DeleteKnown(Path.Combine(Menu, "Configurar impresora.lnk"));
     DeleteKnown(Path.Combine(Menu, "Desinstalar Print Agent.lnk"));

@@ -82,7 +82,13 @@ public class SetupTests
     File.WriteAllText(Path.Combine(Target, "impresora.ini"), "de la persona usuaria");
     Assert.Equal(0, Main(Uninstaller, "--uninstall", form => form.DialogResult = DialogResult.No));
     Assert.True(File.Exists(Agent) && File.Exists(Desktop) && RunValue() != null);
+    // Windows refuses to delete Desinstalar.exe while it runs: here an immutable file is refused the
+    // same way, until it is released after the copy's removal has tried it.
+    Process.Start("chattr", "+i \"" + Uninstaller + "\"").WaitForExit();
     Assert.Equal(0, Main(Uninstaller, "--uninstall", form => form.DialogResult = DialogResult.Yes));
+    Assert.True(Until(() => !File.Exists(Agent)));
+    Thread.Sleep(300);
+    Process.Start("chattr", "-i \"" + Uninstaller + "\"").WaitForExit();
     // The copy's removal runs in another process, whose registry changes only its files show here.
     var registry = Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion");
     Assert.True(Until(() => !Directory.Exists(Menu)));
