@@ -153,8 +153,7 @@ internal static class Setup
     // for deletion.
     var helper = Path.Combine(Path.GetTempPath(), "RennoVex-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
     File.Copy(Assembly.GetExecutingAssembly().Location, helper);
-    var start = new ProcessStartInfo(helper, "--remove") { UseShellExecute = false };
-    Process.Start(start);
+    Process.Start(new ProcessStartInfo(helper, "--remove") { UseShellExecute = false });
   }
 
   private static void DeleteKnown(string path) { if (File.Exists(path)) File.Delete(path); }
@@ -191,7 +190,7 @@ internal static class Setup
   /// This uses the shell so the agent starts as an independent process in its own folder.
   /// </summary>
   internal static void Launch()
-  { var start = new ProcessStartInfo(Agent, "--setup") { WorkingDirectory = Target, UseShellExecute = true }; Process.Start(start); }
+  { Process.Start(new ProcessStartInfo(Agent, "--setup") { WorkingDirectory = Target, UseShellExecute = true }); }
 
   private sealed class Installer : Form
   {
